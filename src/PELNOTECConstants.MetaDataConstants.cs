@@ -1,0 +1,5 @@
+namespace GarsaTec;
+
+public partial class GeneralConstants
+{
+}

@@ -1,0 +1,26 @@
+using GarsaTec.Settings;
+using GarsaTec.Definitions;
+using GarsaTec.Syntax.Common;
+
+namespace GarsaTec.Syntax.DapperHistory;
+
+public class ContextSyntax : ISyntax
+{
+    public string GetSyntax(ModelConfig model)
+    {
+        return $@"public class {SyntaxHelper.Context(model)} : DbContext
+                {{
+                    public DbSet<{SyntaxHelper.Entity(model)}>         {SyntaxHelper.Collection(model)}         {{ get; set; }}
+                    public DbSet<{SyntaxHelper.Entity(model,"Detail")}> {SyntaxHelper.Collection(model, "Detail")} {{ get; set; }}
+
+                    public {SyntaxHelper.Context(model)}(DbContextOptions<{SyntaxHelper.Context(model)}> options) : base(options) {{ }}
+                    public {SyntaxHelper.Context(model)}(string connection) : base(new DbContextOptionsBuilder<{SyntaxHelper.Context(model)}>().UseNpgsql(connection).UseLowerCaseNamingConvention().Options) {{ }}
+
+                    protected override void OnModelCreating(ModelBuilder modelBuilder)
+                    {{
+                        modelBuilder.ApplyConfiguration(new {SyntaxHelper.Configuration(model)}());
+                        modelBuilder.ApplyConfiguration(new {SyntaxHelper.Configuration(model,"Detail")}());
+                    }}
+                }}";
+    }
+}

@@ -1,0 +1,23 @@
+using System.Linq;
+using GarsaTec.Definitions;
+using GarsaTec.Settings;
+using GarsaTec.Syntax.Common;
+
+namespace GarsaTec.Syntax.DapperSimple.Handlers;
+
+public class Get : ISyntax
+{
+    private const string CommandName = "Get";
+
+    public string GetSyntax(ModelConfig model)
+    {
+        return BaseHandler.GetHandler(model, CommandName, () =>
+            $@"
+                    var returnProperties = command[""ReturnProperties""]?.Select(x => {SyntaxHelper.GetValueSyntax("x", "string", null)}).ToArray();
+                    return JObject.FromObject(new
+                    {{
+                         Model = await repository.GetAsync({SyntaxHelper.GetValueSyntax("command", model.KeyType, model.KeyName)}, returnProperties)
+                    }});          
+            ");
+    }
+}
