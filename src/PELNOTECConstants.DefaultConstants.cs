@@ -1,5 +1,5 @@
-using PELNOTEC.API;
-using PELNOTEC.API.Schema;
+using SAL.API;
+using SAL.API.Schema;
 
 namespace GarsaTec;
 

@@ -28,6 +28,6 @@ namespace GarsaTec.Definitions
 
         DbContext CreateDbContext(string connection);
 
-        IRepository CreateRepository(string connection, ModelConfig config, byte[] image);
+        IRepository CreateRepository(string connection, ModelConfig config);
     }
 }

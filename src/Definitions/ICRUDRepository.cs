@@ -89,3 +89,80 @@ public interface ICRUDRepository<TModel, TEntity, in TKey> where TEntity : IEnti
 
     Task DeleteListAsync(TKey[] ids);
 }
+
+/// <summary>
+/// Repository of a Simple model: EF Core with an in-memory cache that answers every read. Filters run
+/// in memory, so only the JSON condition group is taken.
+/// </summary>
+public interface ICRUDSimpleRepository<TModel, TEntity, in TKey> : IRepository
+    where TEntity : IEntity<TKey>
+{
+    Task<TModel> AddAsync(TModel model, string[] returnProperties);
+
+    Task<IEnumerable<TModel>> AddListAsync(TModel[] models, string[] returnProperties);
+
+    Task<IEnumerable<TModel>> GetAllAsync(string[] returnProperties);
+
+    Task<IEnumerable<TModel>> GetListAsync(TKey[] ids, string[] returnProperties);
+
+    Task<TModel> GetAsync(TKey entityId, string[] returnProperties);
+
+    Task<(IEnumerable<TModel> list, int table_row_count)> QueryFilterAsync(
+        JConditionGroup group,
+        OrderBy orderBy,
+        int limit,
+        int offset,
+        string[] returnProperties);
+
+    Task<TModel> UpdateAsync(TKey entityId, TModel model, string[] returnProperties);
+
+    Task<IEnumerable<TModel>> UpdateListAsync(TKey[] ids, TModel[] models, string[] returnProperties);
+
+    Task DeleteAsync(TKey entityId);
+
+    Task DeleteAllAsync();
+
+    Task DeleteListAsync(TKey[] ids);
+}
+
+/// <summary>
+/// Repository of a DapperSimple model: every command is SQL on one table.
+/// </summary>
+public interface ICRUDDapperSimpleRepository<TModel, TEntity, in TKey> : ICRUDDapperRepository<TModel>, IRepository
+    where TEntity : IEntity<TKey>
+{
+    Task<TModel> AddAsync(TModel model, string[] returnProperties);
+
+    Task<IEnumerable<TModel>> AddListAsync(TModel[] models, string[] returnProperties);
+
+    Task<IEnumerable<TModel>> GetAllAsync(int limit, string[] returnProperties);
+
+    Task<IEnumerable<TModel>> GetListAsync(TKey[] ids, string[] returnProperties);
+
+    Task<TModel> GetAsync(TKey entityId, string[] returnProperties);
+
+    Task<(IEnumerable<TModel> Items, int Count)> QueryFilterAsync(
+        ConditionGroup group,
+        OrderBy orderBy,
+        int limit,
+        int offset,
+        string[] returnProperties);
+
+    Task<TModel> UpdateAsync(TKey entityId, TModel model, string[] returnProperties);
+
+    Task<IEnumerable<TModel>> UpdateListAsync(TKey[] ids, TModel[] models, string[] returnProperties);
+
+    Task DeleteAsync(TKey entityId);
+
+    Task DeleteAllAsync();
+
+    Task DeleteListAsync(TKey[] ids);
+}
+
+/// <summary>
+/// Repository of a DapperHistory model: SQL on the main table and its table of detail versions.
+/// </summary>
+public interface ICRUDDapperHistoryRepository<TModel, TEntity, TDetailEntity, in TKey> : ICRUDHistoryRepository<TModel, TEntity, TKey>, ICRUDDapperRepository<TModel>
+    where TEntity : IEntity<TKey>
+{
+}

@@ -27,6 +27,11 @@ public interface ICacheService<out TEntity>
 /// </summary>
 public interface ICacheService<in TKey, TEntity> : ICacheService<TEntity> where TEntity : IEntity<TKey>
 {
+    /// <summary>
+    /// Replaces the whole content with the given entities, keyed by keySelector.
+    /// </summary>
+    void Init(IEnumerable<TEntity> entities, System.Func<TEntity, TKey> keySelector);
+
     TEntity Upsert(TKey id, TEntity entity);
 
     TEntity Get(TKey id);

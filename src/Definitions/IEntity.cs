@@ -3,6 +3,13 @@ using System.Collections.Generic;
 
 namespace GarsaTec.Definitions;
 
+/// <summary>
+/// Marks every generated entity, whatever its key.
+/// </summary>
+public interface IEntity
+{
+}
+
 public interface IEntity<TKey> : IEntity
 {
     TKey Id { get; set; }

@@ -240,6 +240,12 @@ public abstract class BaseCRUDDapperHistoryRepository<TEntity, TDetailEntity, TK
         }
     }
 
+    public Task<(IEnumerable<JObject>, int)> QueryFilterAsync(JConditionGroup group, OrderBy orderBy,
+        int limit, int offset, string[] returnProperties)
+    {
+        throw new NotSupportedException();
+    }
+
     public async Task<IEnumerable<JObject>> QuerySqlAsync(string query, string[] returnProperties = null)
     {
         await using var connection = CreateConnection();

@@ -74,7 +74,7 @@ public abstract class BaseCRUDDapperSimpleRepository<TEntity, TKey> : ICRUDDappe
         {
             var entity = CreateEntity(model);
             var data = DapperSqlBuilder.ToInsertData(_config, entity);
-            var result = await connection.ExecuteScalarAsync<TKey>(data.Text, data.Params, transaction);
+            var result = await connection.ExecuteScalarAsync<TKey>(data.Sql, data.Parameters, transaction);
 
             entity.Id = result;
             await transaction.CommitAsync();
@@ -102,7 +102,7 @@ public abstract class BaseCRUDDapperSimpleRepository<TEntity, TKey> : ICRUDDappe
             {
                 var entity = CreateEntity(model);
                 var data = DapperSqlBuilder.ToInsertData(_config, entity);
-                var result = await connection.ExecuteScalarAsync<TKey>(data.Text, data.Params, transaction);
+                var result = await connection.ExecuteScalarAsync<TKey>(data.Sql, data.Parameters, transaction);
 
                 entity.Id = result;
                 entities.Add(entity);
@@ -127,7 +127,7 @@ public abstract class BaseCRUDDapperSimpleRepository<TEntity, TKey> : ICRUDDappe
         try
         {
             var data = DapperSqlBuilder.ToReadListData(_config, ids);
-            var entities = await connection.QueryAsync<TEntity>(data.Text, data.Params) ?? throw NotFound();
+            var entities = await connection.QueryAsync<TEntity>(data.Sql, data.Parameters) ?? throw NotFound();
 
             return entities.Select(x => ToModel(x, returnProperties));
         }
@@ -144,7 +144,7 @@ public abstract class BaseCRUDDapperSimpleRepository<TEntity, TKey> : ICRUDDappe
         try
         {
             var data = DapperSqlBuilder.ToReadData(_config, entityId);
-            var entity = await connection.QueryFirstOrDefaultAsync<TEntity>(data.Text, data.Params) ?? throw NotFound();
+            var entity = await connection.QueryFirstOrDefaultAsync<TEntity>(data.Sql, data.Parameters) ?? throw NotFound();
 
             return ToModel(entity, returnProperties);
         }
@@ -165,7 +165,7 @@ public abstract class BaseCRUDDapperSimpleRepository<TEntity, TKey> : ICRUDDappe
             return data
                 .Select(x =>
                 {
-                    return SyntaxHelper.Transform(JObject.FromObject(x), returnProperties);
+                    return SyntaxHelper.Transform((JObject)JObject.FromObject(x), returnProperties);
                 });
         }
         catch (Exception e)
@@ -240,12 +240,12 @@ public abstract class BaseCRUDDapperSimpleRepository<TEntity, TKey> : ICRUDDappe
         try
         {
             var query = DapperSqlBuilder.ToReadData(_config, entityId);
-            var entity = await connection.QueryFirstOrDefaultAsync<TEntity>(query.Text, query.Params) ?? throw NotFound();
+            var entity = await connection.QueryFirstOrDefaultAsync<TEntity>(query.Sql, query.Parameters) ?? throw NotFound();
 
             UpdateEntity(model, entity);
 
             var data = DapperSqlBuilder.ToUpdateData(_config, entity);
-            await connection.ExecuteAsync(data.Text, data.Params);
+            await connection.ExecuteAsync(data.Sql, data.Parameters);
 
             return ToModel(entity, returnProperties);
         }
@@ -264,13 +264,13 @@ public abstract class BaseCRUDDapperSimpleRepository<TEntity, TKey> : ICRUDDappe
         try
         {
             var query = DapperSqlBuilder.ToReadListData(_config, ids);
-            var entities = (await connection.QueryAsync<TEntity>(query.Text, query.Params) ?? throw NotFound()).ToArray();
+            var entities = (await connection.QueryAsync<TEntity>(query.Sql, query.Parameters) ?? throw NotFound()).ToArray();
 
             UpdateEntities(models, entities);
             foreach (var entity in entities)
             {
                 var data = DapperSqlBuilder.ToUpdateData(_config, entity);
-                await connection.ExecuteAsync(data.Text, data.Params, transaction);
+                await connection.ExecuteAsync(data.Sql, data.Parameters, transaction);
             }
 
             await transaction.CommitAsync();
@@ -292,7 +292,7 @@ public abstract class BaseCRUDDapperSimpleRepository<TEntity, TKey> : ICRUDDappe
         try
         {
             var data = DapperSqlBuilder.ToDeleteData(_config, entityId);
-            await connection.ExecuteAsync(data.Text, data.Params);
+            await connection.ExecuteAsync(data.Sql, data.Parameters);
         }
         catch (Exception e)
         {
@@ -307,7 +307,7 @@ public abstract class BaseCRUDDapperSimpleRepository<TEntity, TKey> : ICRUDDappe
         try
         {
             var data = DapperSqlBuilder.ToDeleteAllData(_config);
-            await connection.ExecuteAsync(data.Text, commandTimeout: 60);
+            await connection.ExecuteAsync(data.Sql, commandTimeout: 60);
         }
         catch (Exception e)
         {
@@ -322,7 +322,7 @@ public abstract class BaseCRUDDapperSimpleRepository<TEntity, TKey> : ICRUDDappe
         try
         {
             var data = DapperSqlBuilder.ToDeleteListData(_config, ids);
-            await connection.ExecuteAsync(data.Text, data.Params, commandTimeout: 60);
+            await connection.ExecuteAsync(data.Sql, data.Parameters, commandTimeout: 60);
         }
         catch (Exception e)
         {

@@ -30,18 +30,18 @@ namespace GarsaTec.Implementations
 
         public async Task InitializeAsync(ContainerBuilder builder)
         {
-            _cacheService = new DeadlockCacheService<TKey, TEntity>();
+            builder.RegisterInstance(this).As<ICRUDSimpleRepository<JObject, TEntity, TKey>>();
 
-            await using var context = CreateContext();
-            {
-                _cacheService.Init(await context.Set<TEntity>().ToArrayAsync(), x => x.Id);
-            }
+            await InitializeRuntimeAsync();
         }
 
         public async Task InitializeRuntimeAsync()
         {
+            _cacheService = new DeadlockCacheService<TKey, TEntity>();
+
             await using var context = CreateContext();
             {
+                await TableInitializer.CreateIfNotExistAsync(context, _config.Table);
                 _cacheService.Init(await context.Set<TEntity>().ToArrayAsync(), x => x.Id);
             }
         }
@@ -200,7 +200,7 @@ namespace GarsaTec.Implementations
         {
             try
             {
-                var (list, count) = _cacheService.GetAll().ToArray().QuerySimple(_config, group, orderBy, limit, offset);
+                var (list, count) = _cacheService.GetAll().ToArray().QuerySimple<TEntity, TKey>(_config, group, orderBy, limit, offset);
 
 
                 return Task.FromResult((list.Select(x => ToModel(x, returnProperties)), count));

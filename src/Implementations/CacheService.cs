@@ -24,6 +24,13 @@ namespace GarsaTec.Implementations
             _notfound = notfound;
         }
 
+        public void Init(IEnumerable<TEntity> entities, Func<TEntity, TKey> keySelector)
+        {
+            _cache.Clear();
+            foreach (var entity in entities)
+                _cache[keySelector(entity)] = entity;
+        }
+
         public TEntity Upsert(TKey id, TEntity entity)
         {
             // TryUpdate only succeeds if the stored value is still the one just read, so a

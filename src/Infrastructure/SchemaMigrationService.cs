@@ -11,19 +11,6 @@ using GarsaTec.Settings;
 namespace GarsaTec.Infrastructure
 {
     /// <summary>
-    /// Sonuç: hangi operasyonlar fark etti, bunlarla üretilen SQL.
-    /// </summary>
-    public class SchemaMigrationResult
-    {
-        public string ModelName { get; set; } = null!;
-        public bool HasChanges { get; set; }
-        /// <summary>Üretilen Up SQL scriptleri.</summary>
-        public string[] UpScripts { get; set; } = [];
-        /// <summary>EF Core operasyon listesi.</summary>
-        public MigrationOperation[] Operations { get; set; } = [];
-    }
-
-    /// <summary>
     /// Eski ve yeni ModelConfig arasındaki şema farkını hesaplar
     /// ve bu farkı üreten migration SQL'ini döner.
     /// Uygulama otomatik olarak çalıştırılmaz.

@@ -62,7 +62,7 @@ namespace GarsaTec.Implementations.Conditions
 
             // The && and || operators short-circuit, so later children are not evaluated once the
             // result is decided.
-            return Conditions.Skip(1).Aggregate(init, (result, condition) => Operator == ConditionOperator.AND
+            return Conditions.Skip(1).Aggregate(init, (result, condition) => Operator == ConditionOperator.And
                 ? result && condition.Predicate(value, config)
                 : result || condition.Predicate(value, config));
         }

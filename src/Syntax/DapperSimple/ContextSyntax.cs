@@ -1,4 +1,4 @@
-using PELNOTEC.API;
+using SAL.API;
 using GarsaTec.Definitions;
 using GarsaTec.Settings;
 using GarsaTec.Syntax.Common;

@@ -1,6 +1,6 @@
 using System.Linq;
 using Newtonsoft.Json;
-using PELNOTEC.API.Schema;
+using SAL.API.Schema;
 using GarsaTec.Definitions;
 using GarsaTec.Settings;
 using GarsaTec.Syntax.Common;

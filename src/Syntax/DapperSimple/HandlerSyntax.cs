@@ -1,6 +1,6 @@
 using System.Linq;
 using System.Collections.Generic;
-using PELNOTEC.API;
+using SAL.API;
 using GarsaTec.Definitions;
 using GarsaTec.Settings;
 using GarsaTec.Syntax.Common;

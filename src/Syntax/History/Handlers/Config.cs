@@ -1,5 +1,5 @@
 using Newtonsoft.Json;
-using PELNOTEC.API;
+using SAL.API;
 using GarsaTec.Definitions;
 using GarsaTec.Settings;
 using GarsaTec.Syntax.Common;
