@@ -54,7 +54,11 @@ namespace GarsaTec.Implementations
 
         public async Task InitializeRuntimeAsync()
         {
+            _cacheService = new DeadlockCacheService<TKey, TEntity>();
+
             await using var context = CreateContext();
+            await TableInitializer.CreateIfNotExistAsync(context, _config.Table);
+            _cacheService.Init(await context.Set<TEntity>().Include(x => x.Details).Include(x => x.HistoryDetails).ToArrayAsync(), x => x.Id);
         }
 
 

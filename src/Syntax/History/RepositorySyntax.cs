@@ -36,7 +36,7 @@ namespace GarsaTec.Syntax.History
                             {{
                                 EntityId = entity.Id ,
                                 Created  = init ? entity.Created : DateTime.UtcNow ,
-                                Name     = {SyntaxHelper.GetValueSyntax("model" , "string", "Name")} ,
+                                Name     = model.ContainsKey(""Name"") ? {SyntaxHelper.GetValueSyntax("model" , "string", "Name")} : entity.Details.Name ,
                             }};
 
                          {SyntaxHelper.Join(SyntaxHelper.GetProperties(model).Select(x => $@"newDetailEntity.{x.Name} = model.ContainsKey(""{x.Name}"") ? {SyntaxHelper.GetValueSyntax("model" , x.Type, x.Name)} : entity.Details.{x.Name} ;"))}            
