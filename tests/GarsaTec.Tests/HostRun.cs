@@ -42,6 +42,15 @@ public sealed class HostRun : IAsyncDisposable
 
     public JObject Model(string name) => Models.Cast<JObject>().Single(x => x.Value<string>("Name") == name);
 
+    /// <summary>
+    /// Keeps only the named models of the shipped settings.
+    /// </summary>
+    public static Action<JArray> Only(params string[] names) => models =>
+    {
+        foreach (var model in models.Where(x => !names.Contains(x.Value<string>("Name"))).ToArray())
+            model.Remove();
+    };
+
     public static async Task<HostRun> StartAsync(string mode, Action<JArray> changeModels = null)
     {
         var run = new HostRun(changeModels);
