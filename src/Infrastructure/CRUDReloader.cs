@@ -140,6 +140,13 @@ namespace GarsaTec.Infrastructure
                     try { await UpdateModelAsync(c); }
                     catch (Exception ex) { Console.WriteLine($"[CRUD] Failed to update model '{c.Name}': {ex}"); }
                 }
+
+                // === Pass 4: REMOVE (in history, taken out of the config) ===
+                foreach (var name in historyKeys.Where(k => newConfigs.All(c => c.Name != k)))
+                {
+                    try { await RemoveModelAsync(name); }
+                    catch (Exception ex) { Console.WriteLine($"[CRUD] Failed to remove model '{name}': {ex}"); }
+                }
             }
             catch (Exception ex)
             {
@@ -168,8 +175,10 @@ namespace GarsaTec.Infrastructure
 
             var tableName = config.Table ?? config.Name;
 
-            // Generate schema creation from null → config
-            var migrationResult = await _migrationService.GenerateMigrationAsync(null, config, _connectionString!);
+            // Generate schema creation from null → config, unless the table is already there
+            var migrationResult = await TableExistsAsync(tableName)
+                ? new SchemaMigrationResult { ModelName = config.Name }
+                : await _migrationService.GenerateMigrationAsync(null, config, _connectionString!);
 
             if (migrationResult.HasChanges)
             {
@@ -214,8 +223,9 @@ namespace GarsaTec.Infrastructure
             await using var cmd = new Npgsql.NpgsqlCommand("SELECT to_regclass(@name)", connection);
             // Quoted so the name is matched case-sensitively as a single identifier.
             cmd.Parameters.AddWithValue("name", $"\"{tableName}\"");
-            var result = await cmd.ExecuteScalarAsync();
-            return result != null && result != System.DBNull.Value;
+            // Only NULL is checked, as Npgsql does not read a regclass value as an object.
+            await using var reader = await cmd.ExecuteReaderAsync();
+            return await reader.ReadAsync() && !reader.IsDBNull(0);
         }
 
         /// <summary>
