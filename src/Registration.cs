@@ -36,6 +36,9 @@ namespace GarsaTec
             {                          
 
                 builder.RegisterInstance(NpgsqlFactory.Instance).Named<DbProviderFactory>("Npgsql");
+                // The cached rows of every model, for AllCrudQuery.
+                var cacheFactory = new CacheFactory();
+                builder.RegisterInstance(cacheFactory);
 
                 var settings = SettingsConfig.Init(watcher);
                 // Every model shares the connection string of the "backpay" entry.
@@ -60,9 +63,9 @@ namespace GarsaTec
                 // Models initialize concurrently by default, so InitializeModel must tolerate
                 // parallel calls on the same ContainerBuilder.
                 if(parallelInitialization)
-                 await Parallel.ForEachAsync(models, async (config, _) => await InitializeModel(builder, config, connection, maxNameLength, overrideHandlerRegister));
+                 await Parallel.ForEachAsync(models, async (config, _) => await InitializeModel(builder, config, connection, maxNameLength, cacheFactory, overrideHandlerRegister));
                 else foreach (var config in models)
-                    await InitializeModel(builder, config, connection, maxNameLength, overrideHandlerRegister);
+                    await InitializeModel(builder, config, connection, maxNameLength, cacheFactory, overrideHandlerRegister);
 
                 sw.Stop();
                 System.Console.WriteLine($"CRUD INITIALIZATION END - {sw.Elapsed}");
@@ -75,7 +78,7 @@ namespace GarsaTec
             }
         }
 
-        private static async Task InitializeModel(ContainerBuilder builder, ModelConfig config, string connection,int maxNameLength, Action<ModelConfig, Type> overrideHandlerRegister = null)
+        private static async Task InitializeModel(ContainerBuilder builder, ModelConfig config, string connection,int maxNameLength, CacheFactory cacheFactory, Action<ModelConfig, Type> overrideHandlerRegister = null)
         {
             var configWatch = new System.Diagnostics.Stopwatch();
             configWatch.Restart();
@@ -91,6 +94,8 @@ namespace GarsaTec
             var repository = dynamicAssembly.CreateRepository(connection, config);
 
             await repository.InitializeAsync(builder);
+            if (repository is ICacheRepository cacheRepository)
+                cacheFactory.Add(config.Name, cacheRepository.GetCacheService());
 
             foreach (var commandHandler in dynamicAssembly.GetHandlerTypes())
             {

@@ -19,7 +19,7 @@ using System.Threading.Tasks;
 namespace GarsaTec.Implementations
 {
     public abstract class BaseCRUDHistoryRepository<TEntity, TDetailEntity, TKey> :
-        ICRUDHistoryRepository<JObject, TEntity, TKey>
+        ICRUDHistoryRepository<JObject, TEntity, TKey>, ICacheRepository
         where TEntity : class, IHistoryEntity<TDetailEntity, TKey>
         where TDetailEntity : class, IHistoryDetailEntity
     {
@@ -58,8 +58,16 @@ namespace GarsaTec.Implementations
 
             await using var context = CreateContext();
             await TableInitializer.CreateIfNotExistAsync(context, _config.Table);
-            _cacheService.Init(await context.Set<TEntity>().Include(x => x.Details).Include(x => x.HistoryDetails).ToArrayAsync(), x => x.Id);
+            await InitCacheAsync(context);
         }
+
+        public async Task<IEnumerable<JObject>> InitCacheAsync(DbContext context)
+        {
+            _cacheService.Init(await context.Set<TEntity>().Include(x => x.Details).Include(x => x.HistoryDetails).ToArrayAsync(), x => x.Id);
+            return _cacheService.GetAll().Select(x => ToModel(x, null));
+        }
+
+        public ICacheService<object> GetCacheService() => _cacheService;
 
 
         #endregion

@@ -14,7 +14,7 @@ using GarsaTec.Settings;
 
 namespace GarsaTec.Implementations
 {
-    public abstract class BaseCRUDSimpleRepository<TEntity, TKey> : ICRUDSimpleRepository<JObject, TEntity, TKey>, IRegisteredRepository
+    public abstract class BaseCRUDSimpleRepository<TEntity, TKey> : ICRUDSimpleRepository<JObject, TEntity, TKey>, IRegisteredRepository, ICacheRepository
         where TEntity : class, IEntity<TKey>
     {
         private readonly ModelConfig _config;
@@ -42,9 +42,17 @@ namespace GarsaTec.Implementations
             await using var context = CreateContext();
             {
                 await TableInitializer.CreateIfNotExistAsync(context, _config.Table);
-                _cacheService.Init(await context.Set<TEntity>().ToArrayAsync(), x => x.Id);
+                await InitCacheAsync(context);
             }
         }
+
+        public async Task<System.Collections.Generic.IEnumerable<JObject>> InitCacheAsync(DbContext context)
+        {
+            _cacheService.Init(await context.Set<TEntity>().ToArrayAsync(), x => x.Id);
+            return _cacheService.GetAll().Select(x => ToModel(x, null));
+        }
+
+        public ICacheService<object> GetCacheService() => _cacheService;
 
         public async Task<JObject> AddAsync(JObject model, string[]? returnProperties)
         {
