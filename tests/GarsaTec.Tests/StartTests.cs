@@ -18,7 +18,7 @@ public class StartTests
         Assert.Contains("Title", schema.Json["required"]!.Values<string>());
         Assert.Equal(50, schema.Json["properties"]!["Title"]!.Value<int>("maxLength"));
 
-        var unknown = await run.Run("Catalog.Nothing", new { });
+        var unknown = await run.Run("Notes.Get", new { Id = id });
         Assert.Equal(("Error", "UnknownCommand"), (unknown.Code, unknown.Json.Value<string>("Code")));
         Assert.Equal("Error", (await run.Run("Catalog.Get", new { Id = id + 100 })).Code);
     }
