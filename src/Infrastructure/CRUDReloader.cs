@@ -10,7 +10,7 @@ namespace GarsaTec.Infrastructure
 {
     /// <summary>
     /// On each Settings change, compares the configured models with the history table, then adds,
-    /// restores or updates each one and keeps its compiled assembly and command handlers in
+    /// restores, updates or removes each one and keeps its compiled assembly and command handlers in
     /// _activeModels.
     /// </summary>
     public class CRUDReloader : IProcessor
