@@ -19,18 +19,26 @@ namespace GarsaTec
     public static class Registration
     {
         /// <summary>
-        /// Only the reloader type is registered; watcher and connectionString are not used here.
+        /// Adds the Dapper type handlers and registers the reloader type; watcher and connectionString are not used here.
         /// </summary>
         public static void RegisterCRUDReloader(this ContainerBuilder builder, IConfigWatcher watcher, string connectionString = null)
-         => builder.RegisterType<CRUDReloader>().As<IProcessor>();
-
-        public static async Task RegisterCRUDHandlers(this ContainerBuilder builder, IConfigWatcher watcher,bool parallelInitialization=true,Action<ModelConfig,Type> overrideHandlerRegister=null)
         {
-            // Dapper type handlers are global, so they are added before any generated repository
-            // runs a query.
+            AddDapperTypeHandlers();
+            builder.RegisterType<CRUDReloader>().As<IProcessor>();
+        }
+
+        // Dapper type handlers are global, so they are added before any generated repository
+        // runs a query.
+        private static void AddDapperTypeHandlers()
+        {
             Dapper.SqlMapper.AddTypeHandler(JObjectHandler.Instance);
             Dapper.SqlMapper.AddTypeHandler(JArrayHandler.Instance);
             Dapper.SqlMapper.AddTypeHandler(DateTimeHandler.Instance);
+        }
+
+        public static async Task RegisterCRUDHandlers(this ContainerBuilder builder, IConfigWatcher watcher,bool parallelInitialization=true,Action<ModelConfig,Type> overrideHandlerRegister=null)
+        {
+            AddDapperTypeHandlers();
            
             try
             {                          

@@ -3,8 +3,14 @@ using Newtonsoft.Json.Linq;
 
 namespace GarsaTec.Tests;
 
+[CollectionDefinition(nameof(ReloaderTests), DisableParallelization = true)]
+[Collection(nameof(ReloaderTests))]
 public class ReloaderTests
 {
+    // A host in reloader mode never runs RegisterCRUDHandlers: Dapper starts with its own type
+    // handlers only, as in a process of its own. The collection keeps other tests from running meanwhile.
+    public ReloaderTests() => Dapper.SqlMapper.ResetTypeHandlers();
+
     private const string Migrations = "\"generic.crud_model_migrations\"";
     private const string Histories = "\"generic.crud_model_histories\"";
 
@@ -14,7 +20,8 @@ public class ReloaderTests
         await using var run = await HostRun.StartAsync("reloader", HostRun.Only("Product", "Tariff"));
 
         var id = (await run.Ok("Catalog.Add", new { Title = "Pen", Quantity = 3 }))["Model"]!.Value<long>("Id");
-        await run.Ok("Pricing.Add", new { Name = "Basic", Code = "B", Level = 1 });
+        var tariffId = (await run.Ok("Pricing.Add", new { Name = "Basic", Code = "B", Level = 1, Options = new { seats = 2 } }))["Model"]!.Value<long>("Id");
+        Assert.Equal(2, (await run.Ok("Pricing.Get", new { Id = tariffId }))["Model"]!["Options"]!.Value<int>("seats"));
         Assert.Equal(2L, await run.Scalar($"select count(*) from {Histories}"));
         Assert.Equal(1L, await run.Scalar($"select count(*) from {Migrations} where \"ModelName\" = 'Tariff' and \"ScriptType\" = 'create' and length(\"Checksum\") = 64"));
         Assert.Equal(1L, await run.Scalar("select count(*) from tariffs_details"));
