@@ -105,6 +105,8 @@ namespace GarsaTec
             if (repository is ICacheRepository cacheRepository)
                 cacheFactory.Add(config.Name, cacheRepository.GetCacheService());
 
+            // ContainerBuilder is not thread-safe, so one model at a time registers on it.
+            lock (builder)
             foreach (var commandHandler in dynamicAssembly.GetHandlerTypes())
             {
                 // When an override is given, it alone registers each handler and the default

@@ -59,7 +59,7 @@ public abstract class BaseCRUDDapperHistoryRepository<TEntity, TDetailEntity, TK
     {
         try
         {
-            builder.RegisterInstance(this).As<ICRUDDapperHistoryRepository<JObject, TEntity, TDetailEntity, TKey>>();
+            lock (builder) builder.RegisterInstance(this).As<ICRUDDapperHistoryRepository<JObject, TEntity, TDetailEntity, TKey>>();
 
             await InitializeRuntimeAsync();
         }

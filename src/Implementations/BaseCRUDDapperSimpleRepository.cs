@@ -45,7 +45,7 @@ public abstract class BaseCRUDDapperSimpleRepository<TEntity, TKey> : ICRUDDappe
     {
         try
         {
-            builder.RegisterInstance(this).As<ICRUDDapperSimpleRepository<JObject, TEntity, TKey>>();
+            lock (builder) builder.RegisterInstance(this).As<ICRUDDapperSimpleRepository<JObject, TEntity, TKey>>();
             await InitializeRuntimeAsync();
         }
         catch (Exception e)

@@ -41,7 +41,7 @@ namespace GarsaTec.Implementations
         {
             try
             {
-                builder.RegisterInstance(this).As<ICRUDHistoryRepository<JObject, TEntity, TKey>>();
+                lock (builder) builder.RegisterInstance(this).As<ICRUDHistoryRepository<JObject, TEntity, TKey>>();
 
                 await InitializeRuntimeAsync();
             }

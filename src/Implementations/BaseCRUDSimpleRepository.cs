@@ -30,7 +30,7 @@ namespace GarsaTec.Implementations
 
         public async Task InitializeAsync(ContainerBuilder builder)
         {
-            builder.RegisterInstance(this).As<ICRUDSimpleRepository<JObject, TEntity, TKey>>();
+            lock (builder) builder.RegisterInstance(this).As<ICRUDSimpleRepository<JObject, TEntity, TKey>>();
 
             await InitializeRuntimeAsync();
         }
