@@ -183,13 +183,13 @@ namespace GarsaTec.Infrastructure
             if (migrationResult.HasChanges)
             {
                 Console.WriteLine($"[CRUD] Schema creation for {config.Name}: {migrationResult.UpScripts.Length} script(s)");
-                await _migrationLogService.SaveAsync(config.Name, "create", migrationResult.UpScripts, success: true);
 
                 // Execute CREATE TABLE scripts
                 await using var ctx = state.Assembly.CreateDbContext(_connectionString!);
                 // Scripts run one by one, in the order they were generated.
                 foreach (var script in migrationResult.UpScripts)
                     await ctx.Database.ExecuteSqlRawAsync(script);
+                await _migrationLogService.SaveAsync(config.Name, "create", migrationResult.UpScripts, success: true);
             }
             else
             {
@@ -246,13 +246,13 @@ namespace GarsaTec.Infrastructure
             if (migrationResult.HasChanges)
             {
                 Console.WriteLine($"[CRUD] Schema changes detected for {newConfig.Name}: {migrationResult.UpScripts.Length} script(s)");
-                await _migrationLogService.SaveAsync(newConfig.Name, "alter", migrationResult.UpScripts, success: true);
 
                 // Execute migration scripts
                 await using var ctx = oldState?.Assembly.CreateDbContext(_connectionString!)
                     ?? (await GenericAssemblyBuilder.GetAssemblyAsync(oldConfig!, "old")).CreateDbContext(_connectionString!);
                 foreach (var script in migrationResult.UpScripts)
                     await ctx.Database.ExecuteSqlRawAsync(script);
+                await _migrationLogService.SaveAsync(newConfig.Name, "alter", migrationResult.UpScripts, success: true);
             }
 
             // Unregister all old handlers and runtime table maps

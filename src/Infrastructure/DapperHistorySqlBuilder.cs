@@ -221,10 +221,10 @@ public static class DapperHistorySqlBuilder
         param.Add("Date", date);
         param.Add("Id", key);
 
-        var sql = $@"SELECT *
+        var sql = $@"SELECT e.{config.KeyName} as Id,*
                          FROM public.""{config.Table}"" e
-                         JOIN ""{config.Table}_details"" d ON d.{SyntaxHelper.Id(config)} = e.Id
-                         WHERE d.Created <= @Date AND e.Id =@Id
+                         JOIN ""{config.Table}_details"" d ON d.{SyntaxHelper.Id(config)} = e.{config.KeyName}
+                         WHERE d.Created <= @Date AND e.{config.KeyName} =@Id
                          ORDER BY d.Created DESC
                          LIMIT 1";
 
@@ -238,10 +238,10 @@ public static class DapperHistorySqlBuilder
         param.Add("Id", key);
 
         // Full history, newest first, one row per detail row.
-        var sql = $@"SELECT *
+        var sql = $@"SELECT e.{config.KeyName} as Id,*
                          FROM public.""{config.Table}"" e
-                         JOIN ""{config.Table}_details"" d ON d.{SyntaxHelper.Id(config)} = e.Id
-                         WHERE e.Id =@Id
+                         JOIN ""{config.Table}_details"" d ON d.{SyntaxHelper.Id(config)} = e.{config.KeyName}
+                         WHERE e.{config.KeyName} =@Id
                          ORDER BY d.Created DESC";
 
         return (sql, param);

@@ -12,9 +12,9 @@ namespace GarsaTec.Infrastructure;
 
 public static class GenericQuery
 {
-    private static readonly ConcurrentDictionary<string, object> Predicates = new();
+    private static readonly ConcurrentDictionary<(Type, string), object> Predicates = new();
 
-    private static string GetKey<T>(string query) => typeof(T).Name + "_" + query;
+    private static (Type, string) GetKey<T>(string query) => (typeof(T), query);
 
     public static async Task<Func<TEntity, bool>> CreatePredicate<TEntity, TKey>(string query,MetadataReference metadata)
         where TEntity : IEntity<TKey>

@@ -53,8 +53,9 @@ namespace GarsaTec.Infrastructure
                 foreach (var down in downScripts) sb.AppendLine(down);
                 sb.AppendLine("COMMIT;");
             }
-            // Encoding.UTF8 writes a byte order mark at the start of the file.
-            await File.WriteAllTextAsync(filePath, sb.ToString(), Encoding.UTF8);
+            // Encoding.UTF8 writes a byte order mark at the start of the file. A second migration of
+            // the same model in the same second is appended to the same file.
+            await File.AppendAllTextAsync(filePath, sb.ToString(), Encoding.UTF8);
             return filePath;
         }
     }

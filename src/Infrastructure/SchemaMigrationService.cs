@@ -72,7 +72,7 @@ namespace GarsaTec.Infrastructure
                 var sqlGen      = newContext.GetService<IMigrationsSqlGenerator>();
                 // The commands follow the differ's operation order, which the scripts must keep
                 // when they are run.
-                var sqlCommands = sqlGen.Generate(operations, newContext.Model);
+                var sqlCommands = sqlGen.Generate(operations, newModel);
 
                 string[] upScripts = sqlCommands.Select(c => c.CommandText).ToArray();
 

@@ -90,4 +90,21 @@ public class DapperModelTests
 
         Assert.Equal((1, ids[1]), (result.Value<int>("TotalCount"), Assert.Single(result["Models"]!).Value<long>("Id")));
     }
+
+    [Fact]
+    public async Task DapperHistoryKeepsVersionsUnderItsOwnKeyNameAndType()
+    {
+        await using var run = await HostRun.StartAsync("static", models =>
+        {
+            HostRun.Only("Tariff")(models);
+            models[0]["KeyName"] = "Num";
+            models[0]["KeyType"] = "int";
+        });
+        var num = (await run.Ok("Pricing.Add", new { Name = "A", Code = "A", Level = 1 }))["Model"]!.Value<int>("Num");
+        await run.Ok("Pricing.Update", new { CreateHistory = true, Model = new { Num = num, Level = 2 } });
+
+        var histories = (await run.Ok("Pricing.GetHistories", new { Num = num }))["Models"]!;
+        Assert.Equal([(num, 1), (num, 2)], histories.Select(x => (x.Value<int>("Num"), x.Value<int>("Level"))).OrderBy(x => x.Item2));
+        Assert.Equal(2, (await run.Ok("Pricing.GetHistory", new { Num = num, Date = DateTime.UtcNow.AddDays(1) }))["Model"]!.Value<int>("Level"));
+    }
 }

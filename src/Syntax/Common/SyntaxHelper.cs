@@ -170,15 +170,18 @@ public static class SyntaxHelper
 
     /// <summary>
     /// The Guid cases go through Value&lt;object&gt;().ToString() so the parse accepts the token
-    /// whatever its JSON type. When propertyName is null, the generated call has no argument.
+    /// whatever its JSON type; each nullable Guid gets a variable of its own. When propertyName is
+    /// null, the generated call has no argument.
     /// </summary>
     public static string GetValueSyntax(string objectName , string type , string? propertyName = null)
     {
+        var output = "output" + propertyName;
         propertyName = propertyName is null ? "" :  "\"" + propertyName + "\"";
         return type switch
         {
             "Guid" =>    $"Guid.Parse({objectName}.Value<object>({propertyName}).ToString())" ,
-            "Guid?" =>   $"Guid.TryParse({objectName}.Value<object>({propertyName}).ToString(), out var output) ? output : null" ,
+            "Guid?" =>   $"Guid.TryParse({objectName}.Value<object>({propertyName})?.ToString(), out var {output}) ? {output} : (Guid?)null" ,
+            "TimeSpan" or "TimeSpan?" => $"({type}){objectName}.Value<JToken>({propertyName})" ,
             _ => $"{objectName}.Value<{type}>({propertyName})"
         };
     }

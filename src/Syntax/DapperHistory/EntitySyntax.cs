@@ -12,7 +12,7 @@ public class EntitySyntax : ISyntax
         return $@"
                 public class {SyntaxHelper.Entity(model)} : IHistoryEntity<{SyntaxHelper.Entity(model , "Detail")}, {model.KeyType}>
                 {{
-                    public long                                  Id             {{ get; set; }}
+                    public {model.KeyType}                                  Id             {{ get; set; }}
                     public string                                Name           {{ get; set; }}
                     public bool                                  Enabled        {{ get; set; }}
                     public bool                                  Deleted        {{ get; set; }}
@@ -26,7 +26,7 @@ public class EntitySyntax : ISyntax
                 {{
                     public string    Name           {{ get; set; }}
                     public long      DetailId       {{ get; set; }}
-                    public long      EntityId       {{ get; set; }}
+                    public {model.KeyType}      EntityId       {{ get; set; }}
                     public DateTime? Created        {{ get; set; }}
 
                     {SyntaxHelper.Join(SyntaxHelper.GetProperties(model).Select(x => SyntaxHelper.ToSyntax(x)))}                    
