@@ -69,6 +69,25 @@ public class SimpleModelTests
     }
 
     [Fact]
+    public async Task QueryFilterComparesTimeSpansFollowsNullPathsAndReadsJsonOffTheRecord()
+    {
+        await using var run = await HostRun.StartAsync("static", models =>
+        {
+            HostRun.Only("Product")(models);
+            ((JArray)models[0]["Properties"]!).Add(JArray.Parse("""[ { "Name": "Duration", "Type": "TimeSpan" }, { "Name": "Ref", "Type": "Guid?" }, { "Name": "Ref2", "Type": "Guid?" } ]""").Children());
+        });
+        await run.Ok("Catalog.Add", new { Title = "Pen", Quantity = 1, Duration = "01:30:00", ExpiresAt = new DateTime(2030, 5, 1, 0, 0, 0, DateTimeKind.Utc), Attributes = new { color = "red" }, Ref = Guid.NewGuid() });
+        var ink = await run.Ok("Catalog.Add", new { Title = "Ink", Quantity = 1, Duration = "00:10:00" });
+        Assert.Equal(JTokenType.Null, ink["Model"]!["Ref"]!.Type);
+
+        async Task<string[]> Titles(string name, string type, string compare, object value) => (await run.Ok("Catalog.QueryFilter",
+            new { Filter = new { Operator = "And", Conditions = new[] { new { Name = name, Type = type, Compare = compare, Value = value } } } }))["Models"]!.Select(x => x.Value<string>("Title")).ToArray();
+        Assert.Equal(["Pen"], await Titles("Duration", "TimeSpan", "GreaterThan", "01:00:00"));
+        Assert.Equal(["Pen"], await Titles("ExpiresAt.Year", "int", "Equal", 2030));
+        Assert.Equal(["Ink"], await Titles("Title", "string", "JsonNotIn", "$.Attributes.color"));
+    }
+
+    [Fact]
     public async Task ValidationPublishesFieldErrorsAndStoresNothing()
     {
         await using var run = await HostRun.StartAsync("static", HostRun.Only("Product"));

@@ -55,10 +55,10 @@ namespace GarsaTec.Implementations.Conditions
 
         public bool Predicate<T>(T value, Settings.ModelConfig config)
         {
-            // First() throws on an empty group, unlike the SQL version, which returns null.
-            var first = Conditions.First();
+            // An empty group keeps every record, as the SQL version drops it.
+            var first = Conditions.FirstOrDefault();
             
-            var init = first.Predicate(value, config);
+            var init = first?.Predicate(value, config) ?? true;
 
             // The && and || operators short-circuit, so later children are not evaluated once the
             // result is decided.

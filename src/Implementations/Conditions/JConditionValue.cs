@@ -40,6 +40,8 @@ namespace GarsaTec.Implementations.Conditions
             object entityValue = Compare switch
             {
                 CompareOperator.JsonPath     => value,
+                CompareOperator.JsonIn         => value,
+                CompareOperator.JsonNotIn      => value,
                 CompareOperator.JsonArrayIn    => value,
                 CompareOperator.JsonArrayNotIn => value,
                 _                            => GetPropertyValue(value, propertyName)
@@ -189,7 +191,7 @@ namespace GarsaTec.Implementations.Conditions
                 return GetPropertyValue(GetPropertyValue(value, subNames[0]), subNames[1]);
             }
             
-            var property = value.GetType().GetProperty(name);
+            var property = value?.GetType().GetProperty(name);
             
             return property?.GetValue(value, null);
         }
@@ -222,7 +224,7 @@ namespace GarsaTec.Implementations.Conditions
                 "long"     => (long)left     > Convert.ToInt64(right),
                 "decimal"  => (decimal)left  > Convert.ToDecimal(right),
                 "DateTime" => (DateTime)left > Convert.ToDateTime(right),
-                "TimeSpan" => (TimeSpan)left > TimeSpan.Parse((string)right),
+                "TimeSpan" => (TimeSpan)left > (TimeSpan)right,
                 _          => throw new Exception("Cant apply operator '>'  to  " + type + " ")
             };
         }
@@ -235,7 +237,7 @@ namespace GarsaTec.Implementations.Conditions
                 "long"     => (long)left     >= Convert.ToInt64(right),
                 "decimal"  => (decimal)left  >= Convert.ToDecimal(right),
                 "DateTime" => (DateTime)left >= Convert.ToDateTime(right),
-                "TimeSpan" => (TimeSpan)left >= TimeSpan.Parse((string)right),
+                "TimeSpan" => (TimeSpan)left >= (TimeSpan)right,
                 _          => throw new Exception("Cant apply operator '>'  to  " + type + " ")
             };
         }
@@ -248,7 +250,7 @@ namespace GarsaTec.Implementations.Conditions
                 "long"     => (long)left     < Convert.ToInt64(right),
                 "decimal"  => (decimal)left  < Convert.ToDecimal(right),
                 "DateTime" => (DateTime)left < Convert.ToDateTime(right),
-                "TimeSpan" => (TimeSpan)left < TimeSpan.Parse((string)right),
+                "TimeSpan" => (TimeSpan)left < (TimeSpan)right,
                 _          => throw new Exception("Cant apply operator '<'  to  " + type + " ")
             };
         }
@@ -261,7 +263,7 @@ namespace GarsaTec.Implementations.Conditions
                 "long"     => (long)left     <= Convert.ToInt64(right),
                 "decimal"  => (decimal)left  <= Convert.ToDecimal(right),
                 "DateTime" => (DateTime)left <= Convert.ToDateTime(right),
-                "TimeSpan" => (TimeSpan)left <= TimeSpan.Parse((string)right),
+                "TimeSpan" => (TimeSpan)left <= (TimeSpan)right,
                 _          => throw new Exception("Cant apply operator '<'  to  " + type + " ")
             };
         }

@@ -79,7 +79,7 @@ public static class QueryExtensions
        
         // Sorting by the configured key name reads the Id property. A name with no matching
         // property makes GetProperty return null, and the call throws.
-        var query = orderBy != null 
+        var query = !string.IsNullOrEmpty(orderBy?.Name) 
             ? orderBy.Desc
                 ? rows.OrderByDescending(x => x.GetType().GetProperty(config.KeyName == orderBy.Name 
                             ? "Id" 
@@ -113,6 +113,7 @@ public static class QueryExtensions
         ModelConfig config, ConditionGroup group,
         IDbTransaction transaction = null)
     {
+        AddTablePrefix(group, config);
         var (sql, parameters) = GetSelectSql(config, "HistoryCount", group);
 
         return await db.ExecuteScalarAsync<int>(sql, parameters, transaction);
@@ -175,7 +176,7 @@ public static class QueryExtensions
 
     private static string AddOrderBy(string sql, OrderBy? order = null)
     {
-        if (order == null)
+        if (string.IsNullOrEmpty(order?.Name))
         {
             return sql;
         }
@@ -215,7 +216,7 @@ public static class QueryExtensions
 
     private static void AddTablePrefix(OrderBy? orderBy, ModelConfig config)
     {
-        if (orderBy == null)
+        if (string.IsNullOrEmpty(orderBy?.Name))
         {
             return;
         }
@@ -226,7 +227,10 @@ public static class QueryExtensions
     private static string AddTablePrefix(ModelConfig config, string name)
     {
         // A name that matches a configured property, ignoring case, is a detail column. Everything
-        // else belongs to the entity table.
+        // else belongs to the entity table. A name that already has its prefix keeps it.
+        if (name.StartsWith("t.", StringComparison.OrdinalIgnoreCase) || name.StartsWith("td.", StringComparison.OrdinalIgnoreCase))
+            return name;
+
         return config.Properties.Select(x => x.Name.ToLower()).Contains(name.ToLower())
             ? $"td.{name}"
             : $"t.{name}";
