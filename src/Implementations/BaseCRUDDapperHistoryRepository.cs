@@ -587,6 +587,10 @@ public abstract class BaseCRUDDapperHistoryRepository<TEntity, TDetailEntity, TK
                 : Error(e);
         }
 
+        // Dapper raises the driver's exception itself.
+        if (e is PostgresException { SqlState: "23505" } postgres)
+            return Duplicate(postgres);
+
         return e is SalException ? e : Error(e);
     }
     

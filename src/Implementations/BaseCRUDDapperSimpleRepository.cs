@@ -159,7 +159,7 @@ public abstract class BaseCRUDDapperSimpleRepository<TEntity, TKey> : ICRUDDappe
         await using var connection = CreateConnection();
         try
         {
-            query = query.Replace("table", "public.\"" + _config.Table + "\"");
+            query = System.Text.RegularExpressions.Regex.Replace(query, @"\btable\b", "public.\"" + _config.Table + "\"");
             var data = await connection.QueryAsync(query);
 
             return data
@@ -334,7 +334,7 @@ public abstract class BaseCRUDDapperSimpleRepository<TEntity, TKey> : ICRUDDappe
 
     private static Exception GetException(Exception e)
     {
-        if (e is DbUpdateException value && value.InnerException is PostgresException { SqlState: "23505" } postgres)
+        if ((e is DbUpdateException value ? value.InnerException : e) is PostgresException { SqlState: "23505" } postgres)
             return Duplicate(postgres);
 
         else if (e is SalException)

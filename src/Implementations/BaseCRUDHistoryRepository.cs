@@ -47,7 +47,7 @@ namespace GarsaTec.Implementations
             }
             catch (Exception e)
             {
-                Console.WriteLine("InitializeAsync error =>", e);
+                Console.WriteLine("InitializeAsync error => {0}", e);
                 throw;
             }
         }
@@ -90,9 +90,9 @@ namespace GarsaTec.Implementations
                 await context.Set<TDetailEntity>().AddAsync(entity.Details);
                 await context.SaveChangesAsync();
 
-                _cacheService.Upsert(entity.Id, entity);
-
                 await transaction.CommitAsync();
+
+                _cacheService.Upsert(entity.Id, entity);
 
                 return ToModel(entity, returnProperties);
             }
@@ -127,12 +127,15 @@ namespace GarsaTec.Implementations
                     await context.Set<TDetailEntity>().AddAsync(entity.Details);
                     await context.SaveChangesAsync();
 
-                    _cacheService.Upsert(entity.Id, entity);
-
                     entities.Add(entity);
                 }
 
                 await transaction.CommitAsync();
+
+                foreach (var entity in entities)
+                {
+                    _cacheService.Upsert(entity.Id, entity);
+                }
 
                 return entities.Select(x => ToModel(x, returnProperties));
             }

@@ -65,9 +65,9 @@ namespace GarsaTec.Implementations
                     await context.Set<TEntity>().AddAsync(entity);
                     await context.SaveChangesAsync();
 
-                    _cacheService.Upsert(entity.Id, entity);
-
                     await transaction.CommitAsync();
+
+                    _cacheService.Upsert(entity.Id, entity);
                     return ToModel(entity, returnProperties);
                 }
                 catch (Exception e)
@@ -90,12 +90,12 @@ namespace GarsaTec.Implementations
                     await context.Set<TEntity>().AddRangeAsync(entities);
                     await context.SaveChangesAsync();
 
+                    await transaction.CommitAsync();
+
                     foreach (var entity in entities)
                     {
                         _cacheService.Upsert(entity.Id, entity);
                     }
-
-                    await transaction.CommitAsync();
                     return entities.Select(x => ToModel(x, returnProperties));
                 }
                 catch (Exception e)

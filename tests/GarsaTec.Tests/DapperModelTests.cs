@@ -12,6 +12,8 @@ public class DapperModelTests
         var ids = (await run.Ok("Crm.AddList", new { Models = new[] { new { Email = "bob@example.com", Age = 40 }, new { Email = "cid@example.com", Age = 50 } } }))["Models"]!
             .Select(x => x.Value<long>("Id")).ToArray();
         var annId = ann.Value<long>("Id");
+        await run.Scalar("create unique index ux_customers_email on customers(email)");
+        Assert.Equal("CustomerEntityDuplicate", (await run.Run("Crm.Add", new { Email = "ann@example.com", Age = 31 })).Json.Value<string>("Code"));
 
         Assert.True((await run.Ok("Crm.Get", new { Id = annId }))["Model"]!["Profile"]!.Value<bool>("vip"));
         await run.Ok("Crm.Update", new { Model = new { Id = annId, Balance = 20m } });

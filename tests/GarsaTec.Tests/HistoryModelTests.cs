@@ -84,4 +84,16 @@ public class HistoryModelTests
         await run.Ok(service + ".DeleteAll", new { });
         Assert.Equal(0L, await run.Scalar($"select count(*) from {table}_details"));
     }
+
+    [Theory, MemberData(nameof(Models))]
+    public async Task AddListBreakingAUniqueIndexPublishesDuplicateAndKeepsNothing(string model, string service)
+    {
+        await using var run = await HostRun.StartAsync("static", HostRun.Only(model));
+        await run.Scalar($"create unique index ux_details_name on {(model == "Contract" ? "contracts" : "tariffs")}_details(name)");
+
+        var (code, json) = await run.Run(service + ".AddList", new { Models = new[] { NewModel(model, "A", 1), NewModel(model, "A", 2) } });
+
+        Assert.Equal(("Error", model + "EntityDuplicate"), (code, json.Value<string>("Code")));
+        Assert.Empty((await run.Ok(service + ".GetAll", new { }))["Models"]!);
+    }
 }
