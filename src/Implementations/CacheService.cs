@@ -94,8 +94,8 @@ namespace GarsaTec.Implementations
             // City on that value; a null intermediate value throws ArgumentException.
             if (propertyPath.Contains('.'))
             {
-                var temp = propertyPath.Split('.', 2);
-                return GetPropertyValue(GetPropertyValue(obj, temp[0]), temp[1]);
+                var parts = propertyPath.Split('.', 2);
+                return GetPropertyValue(GetPropertyValue(obj, parts[0]), parts[1]);
             }
             else
             {

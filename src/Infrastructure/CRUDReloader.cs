@@ -266,8 +266,8 @@ namespace GarsaTec.Infrastructure
             if (newState == null) return;
 
             // Initialize runtime map on newly instantiated repo
-            if (newState.Repository is IRegisteredRepository nr)
-                await nr.InitializeRuntimeAsync();
+            if (newState.Repository is IRegisteredRepository newRepo)
+                await newRepo.InitializeRuntimeAsync();
 
             _activeModels[newConfig.Name] = newState;
             await _historyService.SaveAsync(newConfig.Name, newConfig);

@@ -74,12 +74,12 @@ public static class GenericAssemblyBuilder
     {
         var references = new List<MetadataReference>();
 
-        var stdAssimblies = AppDomain.CurrentDomain.GetAssemblies()
+        var stdAssemblies = AppDomain.CurrentDomain.GetAssemblies()
             .Where(a => !string.IsNullOrEmpty(a.Location))
             .GroupBy(a => a.GetName().Name)
             .Select(g => g.OrderByDescending(a => a.GetName().Version).First());
 
-        references.AddRange(stdAssimblies.Select(a => MetadataReference.CreateFromFile(a.Location)));
+        references.AddRange(stdAssemblies.Select(a => MetadataReference.CreateFromFile(a.Location)));
         
         references.Add(MetadataReference.CreateFromFile(typeof(object).Assembly.Location));
         references.Add(MetadataReference.CreateFromFile(typeof(ScriptOptions).Assembly.Location));

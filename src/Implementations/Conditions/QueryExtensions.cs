@@ -91,10 +91,10 @@ public static class QueryExtensions
             
         // The rows are materialised once, so the count and the page come from the same result.
         // With 25 matches, offset 10 and limit 10, this returns rows 11–20 with count 25.
-        var temp = query.ToArray();
-        var count = temp.Length;
+        var matches = query.ToArray();
+        var count = matches.Length;
 
-        var paging= temp.AsEnumerable();
+        var paging= matches.AsEnumerable();
         if (offset > 0)
         {
             paging = paging.Skip(offset);
@@ -204,8 +204,8 @@ public static class QueryExtensions
         {
             switch (condition)
             {
-                case ConditionValue result:
-                    result.Name = AddTablePrefix(config, result.Name);
+                case ConditionValue value:
+                    value.Name = AddTablePrefix(config, value.Name);
                     break;
                 case ConditionGroup cGroup:
                     AddTablePrefix(cGroup, config);

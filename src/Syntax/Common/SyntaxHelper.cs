@@ -155,17 +155,17 @@ public static class SyntaxHelper
     /// flattened to its last segment, e.g. "a.b" is stored under "b", so two paths ending alike
     /// overwrite each other.
     /// </summary>
-    public static JObject Transform(this JObject? transaction, string[] returnProperties)
+    public static JObject Transform(this JObject? model, string[] returnProperties)
     {
         return returnProperties?.Any() == true
             ? returnProperties.Aggregate(new JObject(), 
                 (result, returnProperty) =>
                 {
                     var propertyName = returnProperty.Split(".").Last();
-                    result[propertyName] = transaction.SelectToken(returnProperty);
+                    result[propertyName] = model.SelectToken(returnProperty);
                     return result;
                 })
-            : transaction;
+            : model;
     }
 
     /// <summary>
