@@ -25,15 +25,14 @@ namespace GarsaTec
             string commandTimeout = defaultSettings != null ? JHelper.GetValue<string>(defaultSettings, "CommandTimeout") : null;
 
 
-            var settingsPar = new StringBuilder().AppendValue("Host",host)
+            return new StringBuilder().AppendValue("Host",host)
                      .AppendValue("Port",port)
                      .AppendValue("Database", database)
                      .AppendValue("Username", user)
                      .AppendValue("Password",password)
                      .AppendValue("Timeout",timeout)
-                     .AppendValue("Command Timeout", commandTimeout);
-
-            return settingsPar.ToString();
+                     .AppendValue("Command Timeout", commandTimeout)
+                     .ToString();
         }
 
         /// <summary>

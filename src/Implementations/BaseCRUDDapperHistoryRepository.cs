@@ -255,7 +255,7 @@ public abstract class BaseCRUDDapperHistoryRepository<TEntity, TDetailEntity, TK
                 .Replace("{table}", "public.\"" + _config.Table + "\"")
                 .Replace("{details}", "public.\"" + _config.Table + "_details\"");
             var entities = await connection.QueryAsync(query);
-            return entities.Select(x => (JObject)SyntaxHelper.Transform((JObject)JObject.FromObject(x), returnProperties));
+            return entities.Select(x => SyntaxHelper.Transform((JObject)JObject.FromObject(x), returnProperties));
         }
         catch (Exception e)
         {

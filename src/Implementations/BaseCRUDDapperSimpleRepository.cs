@@ -57,8 +57,7 @@ public abstract class BaseCRUDDapperSimpleRepository<TEntity, TKey> : ICRUDDappe
 
     public async Task InitializeRuntimeAsync()
     {
-        var context = CreateContext();
-        await using var _ = context;
+        await using var context = CreateContext();
         await TableInitializer.CreateIfNotExistAsync(context, _config.Table);
     }
 

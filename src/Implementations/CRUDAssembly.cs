@@ -24,15 +24,13 @@ public class CRUDAssembly : ICRUDAssembly
     {
         // The first DbContext type found is used; if the assembly has several, the choice depends
         // on GetTypes order.
-        var type = Assembly.GetTypes().FirstOrDefault(x => x.IsAssignableTo(typeof(DbContext)));
-        return type;
+        return Assembly.GetTypes().FirstOrDefault(x => x.IsAssignableTo(typeof(DbContext)));
     }
     public DbContext CreateDbContext(string connection)
     {
         var type = GetContextType() ?? throw new InvalidOperationException("DbContext type not found in assembly");
         // The context type must have a public constructor taking a single connection string.
-        var context = Activator.CreateInstance(type, connection) as DbContext;
-        return context;
+        return Activator.CreateInstance(type, connection) as DbContext;
     }
 
     public Type GetRepositoryType() => Assembly.GetTypes().FirstOrDefault(x => x.IsAssignableTo(typeof(IRepository)));
@@ -42,7 +40,6 @@ public class CRUDAssembly : ICRUDAssembly
         // The repository type must have a constructor taking connection, config and the assembly
         // image in that order; if no repository type exists, CreateInstance throws on the null
         // type.
-        var repository = Activator.CreateInstance(type, connection, config, Image) as IRepository;
-        return repository;
+        return Activator.CreateInstance(type, connection, config, Image) as IRepository;
     }
 }

@@ -107,20 +107,16 @@ public static class DapperHistorySqlBuilder
     {
         // The key and owner columns are aliased to Id and EntityId ahead of *, so the mapper finds
         // them under those names.
-        var sql = $@"SELECT {config.KeyName} as Id,{SyntaxHelper.Id(config)} as EntityId,* 
+        return $@"SELECT {config.KeyName} as Id,{SyntaxHelper.Id(config)} as EntityId,* 
                         FROM public.""{config.Table}"" as E 
                         JOIN public.""{config.Table}_details"" ED on ED.detailid = E.detailid";
-
-        return sql;
     }
 
     public static string GetAllSql(this ModelConfig config, int limit)
     {
-        var sql = $@"SELECT {config.KeyName} as Id,{SyntaxHelper.Id(config)} as EntityId,* 
+        return $@"SELECT {config.KeyName} as Id,{SyntaxHelper.Id(config)} as EntityId,* 
                         FROM public.""{config.Table}"" as E 
                         JOIN public.""{config.Table}_details"" ED on ED.detailid = E.detailid LIMIT {limit}";
-
-        return sql;
     }
 
     public static (string sql, DynamicParameters param) GetListSql<TKey>(this ModelConfig config, TKey[] ids)

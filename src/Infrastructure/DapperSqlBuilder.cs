@@ -106,25 +106,19 @@ public static class DapperSqlBuilder
 
     public static string ToReadAllData(this ModelConfig config)
     {
-        var sql = $"SELECT {config.KeyName} as Id,* FROM public.\"{config.Table}\"";
-
-        return sql;
+        return $"SELECT {config.KeyName} as Id,* FROM public.\"{config.Table}\"";
     }
 
     public static string ToReadAllData(this ModelConfig config, int limit)
     {
-        var sql = $"SELECT {config.KeyName} as Id,* FROM public.\"{config.Table}\" LIMIT {limit}";
-
-        return sql;
+        return $"SELECT {config.KeyName} as Id,* FROM public.\"{config.Table}\" LIMIT {limit}";
     }
 
     public static string ToReadAllDataHistory(this ModelConfig config)
     {
-        var sql = $"""
+        return $"""
                    SELECT {config.KeyName} as Id,{SyntaxHelper.Id(config)} as EntityId,* FROM public."{config.Table}" as E JOIN public."{config.Table}_details" ED on ED.detailid = E.detailid
                    """;
-
-        return sql;
     }
 
     public static (string Sql, DynamicParameters Parameters) ToDeleteData<TKey>(this ModelConfig config, TKey key)

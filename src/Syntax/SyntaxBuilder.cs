@@ -21,7 +21,7 @@ namespace GarsaTec.Syntax
         {
             // Model.Type picks the code generator; any other value throws and lists the accepted
             // types.
-            var tree = model.Type switch
+            return model.Type switch
             {
                 "DapperSimple" => new DapperSimpleCRUDBuilder().GetSyntaxTree(model,suffix),
                 "DapperHistory" => new DapperHistoryCRUDBuilder().GetSyntaxTree(model, suffix),
@@ -29,7 +29,6 @@ namespace GarsaTec.Syntax
                 "History" => new HistoryCRUDBuilder().GetSyntaxTree(model, suffix),
                 _ => throw new Exception("Unknown model type, possible values : " + ModelTypes.PossibleValues())
             };
-            return tree;
         }     
     }
 }

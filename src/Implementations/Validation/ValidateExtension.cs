@@ -29,7 +29,7 @@ public static class ValidateExtension
         if (validations == null)
             throw new Exception("validations == null");
 
-        if (string.IsNullOrWhiteSpace((string)value))
+        if (string.IsNullOrWhiteSpace(value))
             validations.Add(new FieldError { Description = ValidationMessages.RequiredElementMissing, Path = path });
         
         return validations;

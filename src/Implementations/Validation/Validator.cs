@@ -41,7 +41,7 @@ public class Validator
 
     public Validator ValidateIsEmpty(string path, string value)
     {
-        if (string.IsNullOrWhiteSpace((string)value))
+        if (string.IsNullOrWhiteSpace(value))
             AddError(path, "Required Element Missing");
 
         return this;

@@ -142,7 +142,7 @@ public static class SyntaxHelper
                 GetString("Enums" ,config.Enums is null ? null : config.Enums.Length == 0 ? null : config.Enums.ToJson()) ,
                 GetString("Pattern" ,config.Pattern)
             };
-        return arr.Any(x => x is not null) ? "{ " + Join(arr.Where(x => x is not null).Select(x => x ), " , ") + " }" : null;
+        return arr.Any(x => x is not null) ? "{ " + Join(arr.Where(x => x is not null), " , ") + " }" : null;
     }
 
     private static string? GetString(string name, object? value) => value is null ? null : $"{name}:{value}";

@@ -11,8 +11,7 @@ namespace GarsaTec.Syntax.Simple
     {
         public string GetSyntax(ModelConfig model)
         {
-            var syntax = 
-              $@"public class {SyntaxHelper.Context(model)} : DbContext
+            return $@"public class {SyntaxHelper.Context(model)} : DbContext
                 {{
                     public DbSet<{SyntaxHelper.Entity(model)}> {SyntaxHelper.Collection(model)} {{ get; set; }}
 
@@ -24,7 +23,6 @@ namespace GarsaTec.Syntax.Simple
                         modelBuilder.ApplyConfiguration(new {SyntaxHelper.Configuration(model)}());
                     }}
                 }}";
-            return syntax;
         }
     }
 }

@@ -12,7 +12,7 @@ namespace GarsaTec.Syntax.Simple
     {
         public string GetSyntax(ModelConfig model)
         {
-            var syntax = $@"
+            return $@"
                 public class {SyntaxHelper.Entity(model)} : IEntity<{model.KeyType}> 
                 {{
                     public {model.KeyType} Id {{ get; set; }}
@@ -34,7 +34,6 @@ namespace GarsaTec.Syntax.Simple
                     }}
                 }}
                 ";
-             return syntax;
         }
     }
 }

@@ -15,7 +15,7 @@ namespace GarsaTec.Syntax.Simple
     {
         public string GetSyntax(ModelConfig model)
         {
-            var syntax = $@"
+            return $@"
                  public class {SyntaxHelper.Repository(model)} : {SyntaxHelper.BaseRepository(model)} 
                  {{
                     private readonly string _connection;
@@ -56,7 +56,6 @@ namespace GarsaTec.Syntax.Simple
                     }}                
                 }}
                 ";
-            return syntax;
         }
     }
 }

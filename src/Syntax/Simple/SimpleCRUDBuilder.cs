@@ -52,7 +52,7 @@ namespace GarsaTec.Syntax.Simple
 
         public string GetSyntaxTree(ModelConfig model,string suffix = null)
         {
-            var syntax = $@"
+            return $@"
                     {SyntaxHelper.Join(Usings)}
                     namespace {SyntaxHelper.AssemblyName(model,suffix)} 
                     {{
@@ -60,7 +60,6 @@ namespace GarsaTec.Syntax.Simple
                     }}
                     ";
 
-            return syntax;
         }
     }
 }
