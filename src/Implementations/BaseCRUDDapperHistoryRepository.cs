@@ -582,13 +582,13 @@ public abstract class BaseCRUDDapperHistoryRepository<TEntity, TDetailEntity, TK
     {
         if (e is DbUpdateException d)
         {
-            return d.InnerException is PostgresException { SqlState: "23505" } pe 
+            return d.InnerException is PostgresException { SqlState: PostgresErrorCodes.UniqueViolation } pe 
                 ? Duplicate(pe) 
                 : Error(e);
         }
 
         // Dapper raises the driver's exception itself.
-        if (e is PostgresException { SqlState: "23505" } postgres)
+        if (e is PostgresException { SqlState: PostgresErrorCodes.UniqueViolation } postgres)
             return Duplicate(postgres);
 
         return e is SalException ? e : Error(e);

@@ -333,7 +333,7 @@ public abstract class BaseCRUDDapperSimpleRepository<TEntity, TKey> : ICRUDDappe
 
     private static Exception GetException(Exception e)
     {
-        if ((e is DbUpdateException value ? value.InnerException : e) is PostgresException { SqlState: "23505" } postgres)
+        if ((e is DbUpdateException value ? value.InnerException : e) is PostgresException { SqlState: PostgresErrorCodes.UniqueViolation } postgres)
             return Duplicate(postgres);
 
         else if (e is SalException)

@@ -571,7 +571,7 @@ namespace GarsaTec.Implementations
             {
                 case DbUpdateException dbUpdateException
                     when dbUpdateException.InnerException is Npgsql.PostgresException postgresException
-                         && postgresException.SqlState == "23505":
+                         && postgresException.SqlState == Npgsql.PostgresErrorCodes.UniqueViolation:
                     {
                         return Duplicate(postgresException);
                     }

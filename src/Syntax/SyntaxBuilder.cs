@@ -23,10 +23,10 @@ namespace GarsaTec.Syntax
             // types.
             return model.Type switch
             {
-                "DapperSimple" => new DapperSimpleCRUDBuilder().GetSyntaxTree(model,suffix),
-                "DapperHistory" => new DapperHistoryCRUDBuilder().GetSyntaxTree(model, suffix),
-                "Simple" => new SimpleCRUDBuilder().GetSyntaxTree(model,suffix),
-                "History" => new HistoryCRUDBuilder().GetSyntaxTree(model, suffix),
+                ModelTypes.DapperSimple => new DapperSimpleCRUDBuilder().GetSyntaxTree(model,suffix),
+                ModelTypes.DapperHistory => new DapperHistoryCRUDBuilder().GetSyntaxTree(model, suffix),
+                ModelTypes.Simple => new SimpleCRUDBuilder().GetSyntaxTree(model,suffix),
+                ModelTypes.History => new HistoryCRUDBuilder().GetSyntaxTree(model, suffix),
                 _ => throw new Exception("Unknown model type, possible values : " + ModelTypes.PossibleValues())
             };
         }     

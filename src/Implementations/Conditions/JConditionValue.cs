@@ -170,7 +170,7 @@ namespace GarsaTec.Implementations.Conditions
         /// </summary>
         private static string GetPropertyName(string name, Settings.ModelConfig config)
         {
-            if (config.Type != "History")
+            if (config.Type != Settings.ModelTypes.History)
                 return name;
 
             if (config.Properties.All(x => x.Name != name))

@@ -116,7 +116,7 @@ namespace GarsaTec.Implementations.Validation
             // zero-length duration parses but is rejected below.
             if (!TimeSpan.TryParse(value, out var parsedTimeSpan))
             {
-                validator.AddError(path, "Invalid Element Format");
+                validator.AddError(path, ValidationMessages.InvalidElementFormat);
             }
             else if (parsedTimeSpan.Ticks == 0)
             {

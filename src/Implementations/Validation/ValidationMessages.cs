@@ -1,8 +1,7 @@
 namespace GarsaTec.Implementations.Validation;
 
 /// <summary>
-/// Shared message texts for field errors; Validator writes the same strings as literals, so both
-/// must change together.
+/// Shared message texts for field errors, used by Validator, DtoValidation and ValidateExtension.
 /// </summary>
 public class ValidationMessages
 {

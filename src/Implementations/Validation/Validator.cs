@@ -34,7 +34,7 @@ public class Validator
     public Validator ValidateIsEmpty(string path, object value)
     {
         if (value == null)
-            AddError(path, "Required Element Missing");
+            AddError(path, ValidationMessages.RequiredElementMissing);
 
         return this;
     }
@@ -42,7 +42,7 @@ public class Validator
     public Validator ValidateIsEmpty(string path, string value)
     {
         if (string.IsNullOrWhiteSpace(value))
-            AddError(path, "Required Element Missing");
+            AddError(path, ValidationMessages.RequiredElementMissing);
 
         return this;
     }
@@ -54,7 +54,7 @@ public class Validator
     public Validator ValidateIsEmpty(string path, long? value)
     {
         if ((value ?? 0) == 0)
-            AddError(path, "Required Element Missing");
+            AddError(path, ValidationMessages.RequiredElementMissing);
 
         return this;
     }
@@ -62,7 +62,7 @@ public class Validator
     public Validator ValidateDateTime(string path, string value)
     {
         if (!DateTime.TryParse(value, out DateTime _))
-            AddError(path, "Invalid Element Format");
+            AddError(path, ValidationMessages.InvalidElementFormat);
        
         return this;
     }
@@ -70,7 +70,7 @@ public class Validator
     public Validator ValidateGuid(string path, string value)
     {
         if (!Guid.TryParse(value, out Guid _))
-            AddError(path, "Invalid Element Format");
+            AddError(path, ValidationMessages.InvalidElementFormat);
 
         return this;
     }
@@ -85,10 +85,10 @@ public class Validator
         if (long.TryParse(value, out long amount))
         {
             if (amount <= 0)
-                AddError(path, "Required Element Missing");
+                AddError(path, ValidationMessages.RequiredElementMissing);
         }
         else
-            AddError(path, "Invalid Element Format");
+            AddError(path, ValidationMessages.InvalidElementFormat);
 
         return this;
     }

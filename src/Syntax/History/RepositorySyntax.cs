@@ -84,7 +84,7 @@ namespace GarsaTec.Syntax.History
                     protected override JObject ToModel({SyntaxHelper.Entity(model)} entity,string[] returnProperties) 
                     {{  
                         var model = new JObject();
-                        {(model.Type == "History" ? $@"
+                        {(model.Type == ModelTypes.History ? $@"
                             if(returnProperties?.Contains(""{model.KeyName}"") ?? true) model[""{model.KeyName}""] = entity.Id;
                             if(returnProperties?.Contains(""Enabled"") ?? true) model[""Enabled""] = entity.Enabled;
                             if(returnProperties?.Contains(""Deleted"") ?? true) model[""Deleted""] = entity.Deleted;
@@ -98,7 +98,7 @@ namespace GarsaTec.Syntax.History
                     protected override JObject ToModel({SyntaxHelper.Entity(model)} entity,{SyntaxHelper.Entity(model , "Detail")} detailEntity,string[] returnProperties) 
                     {{  
                         var model = new JObject();
-                        {(model.Type == "History" ? $@"
+                        {(model.Type == ModelTypes.History ? $@"
                             if(returnProperties?.Contains(""{model.KeyName}"") ?? true) model[""{model.KeyName}""] = entity.Id;
                             if(returnProperties?.Contains(""Enabled"") ?? true) model[""Enabled""] = entity.Enabled;
                             if(returnProperties?.Contains(""Deleted"") ?? true) model[""Deleted""] = entity.Deleted;
