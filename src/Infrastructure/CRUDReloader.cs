@@ -196,7 +196,7 @@ namespace GarsaTec.Infrastructure
                 Console.WriteLine($"[CRUD] Table '{tableName}' already exists for {config.Name}, skipping schema creation.");
             }
 
-            // Initialize runtime (TableMap registration)
+            // Initialize runtime (the table, and the cache of a cached model)
             if (state.Repository is IRegisteredRepository registeredRepo)
                 await registeredRepo.InitializeRuntimeAsync();
 
@@ -236,11 +236,11 @@ namespace GarsaTec.Infrastructure
         {
             Console.WriteLine($"[CRUD] Updating model: {newConfig.Name}");
 
-            // 3. Grab old state from CRUDModelHistory
+            // Grab old state from CRUDModelHistory
             _activeModels.TryGetValue(newConfig.Name, out var oldState);
             var oldConfig = await _historyService.GetAsync(newConfig.Name);
 
-            // 4. Generate migration scripts
+            // Generate migration scripts
             var migrationResult = await _migrationService.GenerateMigrationAsync(oldConfig, newConfig, _connectionString!);
 
             if (migrationResult.HasChanges)
@@ -255,7 +255,7 @@ namespace GarsaTec.Infrastructure
                 await _migrationLogService.SaveAsync(newConfig.Name, "alter", migrationResult.UpScripts, success: true);
             }
 
-            // Unregister all old handlers and runtime table maps
+            // Unregister all old handlers
             if (oldState != null)
                 UnregisterHandlers(oldState);
 
@@ -265,7 +265,7 @@ namespace GarsaTec.Infrastructure
             // old config.
             if (newState == null) return;
 
-            // Initialize runtime map on newly instantiated repo
+            // Initialize runtime on newly instantiated repo
             if (newState.Repository is IRegisteredRepository newRepo)
                 await newRepo.InitializeRuntimeAsync();
 

@@ -6,18 +6,17 @@ using System.Threading.Tasks;
 
 namespace GarsaTec.Infrastructure
 {
-    /// <summary>Provides functionality for MigrationScriptPersister operations</summary>
+    /// <summary>Writes a model's migration scripts to a dated .sql file under the base folder.</summary>
     public class MigrationScriptPersister
     {
         private readonly string _basePath;
 
-        /// <summary>Performs migrationscriptpersister operation</summary>
         public MigrationScriptPersister(string basePath)
         {
             _basePath = basePath ?? throw new ArgumentNullException(nameof(basePath));
         }
 
-        /// <summary>Performs persistasync operation</summary>
+        /// <summary>Writes basePath/yyyy-MM-dd/HHmmss_modelName.sql (UTC) and returns its path.</summary>
         public async Task<string> PersistAsync(string modelName, string[] upScripts, string[] downScripts = null)
         {
             var day = Path.Combine(_basePath, DateTime.UtcNow.ToString("yyyy-MM-dd"));
